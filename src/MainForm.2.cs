@@ -11,9 +11,10 @@ using System.Text.RegularExpressions;
 using System.Linq;
 using System.Collections;
 using C1.Win.C1FlexGrid;
-using WNTwitIPlugin;
+using NorsaTecIPlugin;
 using System.Text;
 using System.Drawing;
+using System.Xml;
 
 namespace NorsaTec
 {
@@ -661,6 +662,20 @@ namespace NorsaTec
             {
                 MessageBox.Show(this, "ユーザー名を入力してください", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
+            }
+
+            try
+            {
+                XmlDocument xml = new XmlDocument();
+                xml.LoadXml(getWebTwitter(oAuthLib.oAuthTwitter.Method.GET, "http://api.twitter.com/1/users/show.xml?screen_name=" + twEnc(userName.Replace("@", string.Empty)), string.Empty));
+                XmlElement u = xml.DocumentElement;
+                MessageBox.Show(this, string.Format("{0} (@{1})\r\n{2}\r\n{3}\r\nフォロー {4} / フォロワー {5} / 発言 {6}",
+                    u["name"].InnerText, u["screen_name"].InnerText, u["location"].InnerText, u["description"].InnerText,
+                    u["friends_count"].InnerText, u["followers_count"].InnerText, u["statuses_count"].InnerText), "ユーザー情報");
+            }
+            catch
+            {
+                MessageBox.Show(this, "取得に失敗しました", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 

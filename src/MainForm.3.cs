@@ -60,7 +60,7 @@ namespace NorsaTec
             {
                 param = "?" + param;
             }
-            return getWebTwitter(oAuthTwitter.Method.POST, url + param, param);
+            return getWebTwitter(oAuthTwitter.Method.POST, url, param);
         }
 
         private string itab_GetTwitter(NorsaTecIPlugin.IWNTwitTab tab, string url)
@@ -898,6 +898,7 @@ namespace NorsaTec
             st.AutoReloadEvent +=
                 new SearchTab.dgReloadAction(st_AutoReloadEvent);
             st.listUpdate += st_listUpdate;
+            st.dataGridView3.SelChange += new EventHandler(dataGridView1_SelChange);
 
             if (settingData.FontChange)
             {
@@ -926,9 +927,10 @@ namespace NorsaTec
                 }
                 if (obj != null)
                 {
-                    st.moreReadFunc1 = "sinse_id=" + obj.ToString();
+                    st.moreReadFunc1 = "since_id=" + obj.ToString();
                 }
             }
+            curst = st;
             udlgt = new updateDataDelegateOrigin(updateTimeLine);
             iAsyncResult = udlgt.BeginInvoke(11, 0, null, null);
         }

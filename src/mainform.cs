@@ -8,7 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 
 using oAuthLib;
-using IPlugin;
+using NorsaTecIPlugin;
 using Newtonsoft.Json;
 
 namespace NorsaTec
@@ -364,7 +364,7 @@ namespace NorsaTec
         /// This is created during field initialization, so it is already non-null when the
         /// constructor body starts.
         /// </summary>
-        oAuthLib.oAuthTStream otw_s = new oAuthTStream();
+        oAuthLib.oAuthTStream otw = new oAuthTStream();
         /// <summary>
         /// No instance is created here, so mutex stays null until assigned and any use before that
         /// throws NullReferenceException.
