@@ -470,16 +470,16 @@ namespace NorsaTec
             else if (type == 1 || (type == 10 && moreType == 2))
                 url = mnUrl + "?" + count + (type == 1 && mnlastId > 0 ? "&since_id=" + mnlastId : string.Empty);
             else if (type == 2 || kind == (int)PostType.Search)
-                url = serUrl + "?q=" + twEnc(term) + (settingData.jpSearchFlg ? "&lang=ja" : string.Empty);
+                url = serUrl + "?q=" + twEnc(term) + "&rpp=" + settingData.tlCount + (settingData.jpSearchFlg ? "&lang=ja" : string.Empty);
             else if (kind == (int)PostType.UserTimeLine)
                 url = usrUrl + "?screen_name=" + user + "&" + count + (settingData.ShowUserReTweet ? "&include_rts=true" : string.Empty);
             else if (kind == (int)PostType.Following || kind == (int)PostType.Followers)
                 url = "http://api.twitter.com/1/statuses/" + (kind == (int)PostType.Following ? "friends" : "followers")
-                    + ".xml?screen_name=" + user + (more.Length == 0 ? "&cursor=-1" : string.Empty);
+                    + ".xml?screen_name=" + user + "&" + count + (more.Length == 0 ? "&cursor=-1" : string.Empty);
             else if (kind == (int)PostType.RecieveDM)
                 url = "http://api.twitter.com/1/direct_messages.xml?" + count;
             else if (kind == (int)PostType.UserSearch)
-                url = usrSerUrl + "?q=" + twEnc(term);
+                url = usrSerUrl + "?q=" + twEnc(term) + "&per_page=" + settingData.tlCount;
             else if (kind == (int)PostType.List && SearchTab.listIds.ContainsKey(listName))
                 url = "http://api.twitter.com/1/lists/statuses.xml?list_id=" + SearchTab.listIds[listName] + "&" + count;
             else
