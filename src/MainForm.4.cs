@@ -498,6 +498,7 @@ namespace NorsaTec
                 }
                 else
                 {
+                    statusMessage(string.Empty);
                     statusMessage2("取得に失敗しました");
                 }
                 return;
@@ -847,20 +848,30 @@ namespace NorsaTec
         #region アカウント追加
         private void button2_Click(object sender, EventArgs e)
         {
+            string url;
             try
             {
                 authOtw.ConsumerKey = consKey;
                 authOtw.ConsumerSecret = consSelect;
-                string url = authOtw.AuthorizationLinkGet();
-                if (settingData.openBrowser.Trim().Length == 0)
-                    Process.Start(url);
-                else
-                    Process.Start(settingData.openBrowser.Trim(), url);
-                toolStripStatusLabel1.Text = "ブラウザで許可し、表示されたPINを入力してください";
+                url = authOtw.AuthorizationLinkGet();
             }
             catch
             {
                 MessageBox.Show(this, "認証の開始に失敗しました", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+            toolStripStatusLabel1.Text = "ブラウザで許可し、表示されたPINを入力してください";
+            try
+            {
+                if (settingData.openBrowser.Trim().Length == 0)
+                    Process.Start(url);
+                else
+                    Process.Start(settingData.openBrowser.Trim(), url);
+            }
+            catch
+            {
+                Clipboard.SetText(url);
+                MessageBox.Show(this, "ブラウザを開けませんでした。次のURL（クリップボードにコピーしました）を開いてください\r\n" + url, "認証");
             }
         }
 

@@ -39,6 +39,16 @@ namespace NorsaTec
                 MessageBox.Show("Newtonsoft.Json.dllがありません。", "WNTwit Boot Error!");
                 return;
             }
+            Run();
+        }
+
+        /// <summary>
+        /// The form is created in its own method, because Mono loads the types of the form's fields
+        /// (oAuthLib, C1FlexGrid) when it compiles the method that creates the form.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void Run()
+        {
             Application.Run(new MainForm());
         }
     }

@@ -310,6 +310,13 @@ namespace C1.Win.C1FlexGrid
             }
         }
 
+        protected override void WndProc(ref Message m)
+        {
+            // 右クリックのメニューは利用側が出すので、親のメニューに回さない
+            if (m.Msg != 0x7B)
+                base.WndProc(ref m);
+        }
+
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
