@@ -52,6 +52,13 @@ namespace NorsaTec.Tests
                 More(app, st);
                 Assert.True(app.Until(() => st.tabTimeLine != null && st.tabTimeLine.Rows.Count == 1));
                 Assert.Equal("post 1", st.tabTimeLine.Rows[0]["Status"]);
+
+                // The tab's own auto reload adds what is newer than its rows, even when another tab searched last.
+                Search(app, NewTab(app, 0, bob.screen_name), 9, 2);
+                App.Api(bob, "statuses/update.xml", "status=post 4");
+                app.Call("st_AutoReloadEvent", st);
+                Assert.True(app.Until(() => st.tabTimeLine.Rows.Count == 3));
+                Assert.Equal(new[] { b + "post 1", b + "post 3", b + "post 4" }, Search(app, st, 11, 3));
             }
         }
 

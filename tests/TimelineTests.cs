@@ -41,7 +41,8 @@ namespace NorsaTec.Tests
         [Fact]
         public void StreamAddsRowsAndDeleteNoticeMovesRowToDeleted()
         {
-            using (App app = new App())
+            string logs = System.IO.Path.Combine(App.Dir, "testlog");
+            using (App app = new App(s => { s.logWrite = true; s.logDirectory = logs; }))
             {
                 Guid key = app.Get<Guid>("connectToken");
                 app.Set("curName", "me");
@@ -50,6 +51,7 @@ namespace NorsaTec.Tests
                 Assert.Single(Rows(app, "timelineDt", "hi @me"));
                 Assert.Single(Rows(app, "timelineMn", "hi @me"));
                 Assert.Empty(Rows(app, "timelineDt", "old connection"));
+                Assert.Contains("hi @me", System.IO.File.ReadAllText(System.IO.Directory.GetFiles(logs, "me_*.log").Single()));
 
                 app.Call("otw_StreamLine", key, "{\"delete\":{\"status\":{\"id\":10,\"id_str\":\"10\",\"user_id\":7,\"user_id_str\":\"7\"}}}");
                 Assert.Empty(Rows(app, "timelineDt", "hi @me"));
