@@ -348,6 +348,8 @@ namespace NorsaTec
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
             this.Resize += new System.EventHandler(this.Form1_Resize);
             this.ClientSizeChanged += new System.EventHandler(this.Form1_ClientSizeChanged);
+            // Monoでは最小化でClientSizeChangedが来ないため、Resizeでも確認する
+            this.Resize += new System.EventHandler(this.Form1_ClientSizeChanged);
             this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.Form1_KeyDown);
             this.ResumeLayout(false);
             this.PerformLayout();

@@ -102,6 +102,7 @@ namespace NorsaTec
             dataGridView3.Styles.Add("test").BackColor = Color.LightYellow;
 
             Text = "Search";
+            fillList();
             Controls.Add(dataGridView3);
             Controls.Add(panel);
         }
@@ -109,13 +110,19 @@ namespace NorsaTec
         private void listDrop_DropDown(object sender, EventArgs e)
         {
             if (listUpdate != null && listUpdate())
-            {
-                string cur = listDrop.Text;
-                listDrop.Items.Clear();
-                foreach (string name in listIds.Keys)
-                    listDrop.Items.Add(name);
-                listDrop.Text = cur;
-            }
+                fillList();
+        }
+
+        /// <summary>
+        /// 読み込み済みのリストをlistDropに入れる
+        /// </summary>
+        private void fillList()
+        {
+            string cur = listDrop.Text;
+            listDrop.Items.Clear();
+            foreach (string name in listIds.Keys)
+                listDrop.Items.Add(name);
+            listDrop.Text = cur;
         }
 
         protected override void Dispose(bool disposing)
