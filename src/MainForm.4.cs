@@ -296,6 +296,7 @@ namespace NorsaTec
             dataGridView1.DataSource = timelineDt;
             dataGridView2.DataSource = timelineMn;
             c1FlexGrid1.DataSource = timelineScCpy;
+            Form1_Resize(this, EventArgs.Empty);
 
             UserList.AddRange(settingData.memberCollection);
             comboBox1.DataSource = UserList;
