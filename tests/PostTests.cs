@@ -57,8 +57,17 @@ namespace NorsaTec.Tests
                 app.Call("fab_Click", null, EventArgs.Empty);
                 Assert.Contains("<favorited>false</favorited>", App.Api(alice, "statuses/home_timeline.xml"));
 
+                app.Call("ret1_Click", null, EventArgs.Empty);
+                Assert.Contains("<retweeted_status>", App.Api(alice, "statuses/user_timeline.xml?include_rts=true&screen_name=" + alice.screen_name));
+                app.Ui(() => app.Get<ContextMenuStrip>("tmpStrip").Items[9].PerformClick());
+                string rel = "friendships/show.xml?source_screen_name=" + alice.screen_name + "&target_screen_name=" + bob.screen_name;
+                Assert.Contains("<blocking>true</blocking>", App.Api(alice, rel));
+                app.Ui(() => app.Get<ContextMenuStrip>("tmpStrip").Items[10].PerformClick());
+                Assert.Contains("<blocking>false</blocking>", App.Api(alice, rel));
+                App.Api(alice, "friendships/create.xml", "screen_name=" + bob.screen_name);
+
                 app.Call("newItem_Click", null, EventArgs.Empty);
-                Assert.Contains("<followed_by>false</followed_by>", App.Api(alice, "friendships/show.xml?source_screen_name=" + alice.screen_name + "&target_screen_name=" + bob.screen_name));
+                Assert.Contains("<followed_by>false</followed_by>", App.Api(alice, rel));
                 RightClickFirstRow(app);
                 Assert.True(app.Until(() => app.Get<ToolStripMenuItem>("followItem").Text == "フォローする"));
             }
