@@ -44,30 +44,40 @@ namespace NorsaTec.Tests
                 File.Delete(Path.Combine(Dir, "setting.xml"));
             ManualResetEvent ready = new ManualResetEvent(false);
             MainForm f = null;
+            Exception error = null;
             ui = new Thread(() =>
             {
-                f = new MainForm();
-                Setting s = (Setting)Field(f, "settingData");
-                s.useMutex = false;
-                if (setup != null)
-                    setup(s);
-                System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 100 };
-                answer.Tick += delegate
+                try
                 {
-                    foreach (Form d in Application.OpenForms.Cast<Form>().Where(d => d != f && d.Visible).ToArray())
+                    f = new MainForm();
+                    Setting s = (Setting)Field(f, "settingData");
+                    s.useMutex = false;
+                    if (setup != null)
+                        setup(s);
+                    System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 100 };
+                    answer.Tick += delegate
                     {
-                        lock (Dialogs)
-                            Dialogs.Add(d.Text);
-                        d.DialogResult = Answer;
-                    }
-                };
-                answer.Start();
-                f.Shown += delegate { ready.Set(); };
-                Application.Run(f);
+                        foreach (Form d in Application.OpenForms.Cast<Form>().Where(d => d != f && d.Visible).ToArray())
+                        {
+                            lock (Dialogs)
+                                Dialogs.Add(d.Text);
+                            d.DialogResult = Answer;
+                        }
+                    };
+                    answer.Start();
+                    f.Shown += delegate { ready.Set(); };
+                    Application.Run(f);
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                    ready.Set();
+                }
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             Assert.True(ready.WaitOne(60000), "form did not start");
+            Assert.Null(error);
             Form = f;
         }
 

@@ -143,7 +143,7 @@ public class Server
 
     static void Send(Stream s, Resp r) =>
         Send(s, $"HTTP/1.1 {r.Code} {(HttpStatusCode)r.Code}\r\nContent-Type: {r.Type}\r\nContent-Length: {r.Body.Length}\r\n"
-            + (r.Location == null ? "" : $"Location: {r.Location}\r\n") + "Connection: close\r\n\r\n", r.Body);
+            + (r.Location == null ? "" : $"Location: {r.Location}\r\n") + "Connection: close\r\nProxy-Connection: close\r\n\r\n", r.Body);
 }
 
 class Req
