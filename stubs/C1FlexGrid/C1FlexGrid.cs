@@ -222,10 +222,13 @@ namespace C1.Win.C1FlexGrid
             if (y < top) { hi.Row = 0; }
             else
             {
-                for (int r = scroll.Value + 1; r < Rows.Count && top < Height; r++)
+                using (Graphics g = CreateGraphics())
                 {
-                    top += RowHeight(r);
-                    if (y < top) { hi.Row = r; break; }
+                    for (int r = scroll.Value + 1; r < Rows.Count && top < Height; r++)
+                    {
+                        top += RowHeight(g, r);
+                        if (y < top) { hi.Row = r; break; }
+                    }
                 }
             }
             int left = 0;
@@ -240,23 +243,20 @@ namespace C1.Win.C1FlexGrid
 
         private int HeaderHeight { get { return Font.Height + 4; } }
 
-        private int RowHeight(int r)
+        private int RowHeight(Graphics g, int r)
         {
             int h = Font.Height + 4;
             if (!autoSize) return h;
-            using (Graphics g = CreateGraphics())
+            for (int c = 1; c < Cols.Count; c++)
             {
-                for (int c = 1; c < Cols.Count; c++)
-                {
-                    Column col = Cols[c];
-                    if (!col.Visible) continue;
-                    object v = view[r - 1][c - 1];
-                    Image img = v as Image;
-                    if (img != null)
-                        h = Math.Max(h, img.Height + 4);
-                    else if (col.Style.WordWrap)
-                        h = Math.Max(h, (int)g.MeasureString(CellText(col, v), col.Style.Font ?? Font, Math.Max(1, col.Width - 4)).Height + 4);
-                }
+                Column col = Cols[c];
+                if (!col.Visible) continue;
+                object v = view[r - 1][c - 1];
+                Image img = v as Image;
+                if (img != null)
+                    h = Math.Max(h, img.Height + 4);
+                else if (col.Style.WordWrap)
+                    h = Math.Max(h, (int)g.MeasureString(CellText(col, v), col.Style.Font ?? Font, Math.Max(1, col.Width - 4)).Height + 4);
             }
             return h;
         }
@@ -282,7 +282,7 @@ namespace C1.Win.C1FlexGrid
             }
             for (int r = scroll.Value + 1; r < Rows.Count && y < Height; r++)
             {
-                int h = RowHeight(r);
+                int h = RowHeight(g, r);
                 CellStyle rs = Rows[r].Style;
                 bool sel = r >= Selection.r1 && r <= Selection.r2 && Selection.r1 > 0;
                 Color back = sel ? SystemColors.Highlight : rs != null && !rs.BackColor.IsEmpty ? rs.BackColor : BackColor;
