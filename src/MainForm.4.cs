@@ -433,8 +433,8 @@ namespace NorsaTec
         /// タイムラインを取得して表に反映する（別スレッドで動く）
         /// </summary>
         /// <param name="type">getTlineの種類</param>
-        /// <param name="retry">リトライ回数</param>
-        private void updateTimeLine(int type, int retry)
+        /// <param name="option">updateDataDelegateOriginの形に合わせた引数（使わない。リトライはgetWebTwitterが行う）</param>
+        private void updateTimeLine(int type, int option)
         {
             if ((type == 0 && PauseHome) || (type == 1 && PauseMens) || (type == 2 && PauseSearch))
                 return;
@@ -492,16 +492,8 @@ namespace NorsaTec
             string res = getWebTwitter(oAuthTwitter.Method.GET, url, string.Empty);
             if (res.Length == 0)
             {
-                if (retry < retryCnt && !breakFlg)
-                {
-                    statusMessage(string.Format("APIエラー、リトライ{0}回目", retry + 1));
-                    updateTimeLine(type, retry + 1);
-                }
-                else
-                {
-                    statusMessage(string.Empty);
-                    statusMessage2("取得に失敗しました");
-                }
+                statusMessage(string.Empty);
+                statusMessage2("取得に失敗しました");
                 return;
             }
 
