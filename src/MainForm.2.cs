@@ -1029,10 +1029,10 @@ namespace NorsaTec
 
             if (CurrentSetting)
             {
-                if (backFontChg == settingData.FontChange
-                    || backFontName == settingData.fontFamily
-                    || backFontSize == settingData.fontSize
-                    || backFontTarget == settingData.fontFormTarget)
+                if (backFontChg != settingData.FontChange
+                    || backFontName != settingData.fontFamily
+                    || backFontSize != settingData.fontSize
+                    || backFontTarget != settingData.fontFormTarget)
                 {
 
                     if (settingData.FontChange)
@@ -1074,6 +1074,10 @@ namespace NorsaTec
                         }
                         this.Font = defFontForm;
                     }
+                    backFontChg = settingData.FontChange;
+                    backFontName = settingData.fontFamily;
+                    backFontSize = settingData.fontSize;
+                    backFontTarget = settingData.fontFormTarget;
                 }
             }
 

@@ -339,6 +339,7 @@ namespace NorsaTec
 
         private void EndToolStripMenuItem_Click(object sender, EventArgs e)
         {
+            notifyIcon1.Visible = false;
             this.Close();
         }
 
@@ -537,7 +538,7 @@ namespace NorsaTec
                 DateTime reset = DateTime.Parse(xml.GetElementsByTagName("hash")[0]["reset-time"].InnerText);
                 MessageBox.Show(
                     string.Concat(remain, "/", rate,
-                    " (ResetTime ", reset.ToString("yyyy/MM/dd hh:mm:ss"), ")")
+                    " (ResetTime ", reset.ToString("yyyy/MM/dd HH:mm:ss"), ")")
                 );
             }
             catch
@@ -918,7 +919,7 @@ namespace NorsaTec
 
 		private void st_AutoReloadEvent(SearchTab st)
         {
-            if (st.lastSearchType == 1 || st.lastSearchType == 11)
+            if ((st.lastSearchType == 1 || st.lastSearchType == 11) && st.tabTimeLine != null)
             {
                 object obj = st.tabTimeLine.Compute("Max(Id)", string.Empty);
                 if (!obj.Equals(DBNull.Value))
@@ -930,6 +931,7 @@ namespace NorsaTec
                     st.moreReadFunc1 = "since_id=" + obj.ToString();
                 }
             }
+            st.lastSearchPage = 1;
             curst = st;
             udlgt = new updateDataDelegateOrigin(updateTimeLine);
             iAsyncResult = udlgt.BeginInvoke(11, 0, null, null);
@@ -951,7 +953,7 @@ namespace NorsaTec
         {
             bool conf = false;
             bool execFlg = false;
-            foreach (TabPage tp in tabControl4.TabPages)
+            foreach (TabPage tp in new System.Collections.ArrayList(tabControl4.TabPages))
             {
                 if (tp is SearchTab)
                 {
@@ -986,6 +988,8 @@ namespace NorsaTec
                     }
                 }
             }
+            settingData.SavedTabInfo = new TabInfo[tabList.Count];
+            tabList.Values.CopyTo(settingData.SavedTabInfo, 0);
         }
 
         private void CloseTabToolStripMenuItem_Click(object sender, EventArgs e)

@@ -243,7 +243,6 @@ namespace NorsaTec
             catch { }
             defFont1 = dataGridView1.Font;
             defFontForm = this.Font;
-            backFontName = settingData.fontFamily;
 
             numericUpDown3.Value = settingData.tlCount;
             checkBox1.Checked = settingData.useCash;
@@ -286,9 +285,6 @@ namespace NorsaTec
             logMaxLineN.Value = settingData.logMaxTL;
             scMaxLineN.Value = settingData.logMaxSC;
             NgWordText.Text = string.Join(",", settingData.NgWords);
-            textBox3.AutoCompleteMode = AutoCompleteMode.SuggestAppend;
-            textBox3.AutoCompleteSource = AutoCompleteSource.CustomSource;
-            textBox3.AutoCompleteCustomSource = settingData.searchHistory;
 
             Directory.CreateDirectory(settingData.logDirectory);
             Directory.CreateDirectory(imageDirectory);
@@ -695,13 +691,14 @@ namespace NorsaTec
                         }
                     });
                 }
-                else if (jo["text"] != null && !PauseHome)
+                else if (jo["text"] != null)
                 {
                     DataTable rows = clearDt.Clone();
                     addXmlRow(rows, JsonConvert.DeserializeXmlNode(line, "status").DocumentElement);
                     this.Invoke((MethodInvoker)delegate
                     {
-                        mergeTimeLine(0, rows);
+                        if (!PauseHome)
+                            mergeTimeLine(0, rows);
                         if (((string)jo["text"]).Contains("@" + curName) && !PauseMens)
                             mergeTimeLine(1, rows);
                     });
@@ -836,6 +833,19 @@ namespace NorsaTec
                 PauseToolStripMenuItem.Checked = PauseMens = !PauseMens;
             else if (tabControl4.SelectedTab == tabPage5)
                 PauseToolStripMenuItem.Checked = PauseSearch = !PauseSearch;
+        }
+
+        /// <summary>
+        /// MonoではAlt+矢印がKeyPreviewより先にフォーカス移動に使われるため、ここでForm1_KeyDownに渡す
+        /// </summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (keyData == (Keys.Alt | Keys.Down))
+            {
+                Form1_KeyDown(this, new KeyEventArgs(keyData));
+                return true;
+            }
+            return base.ProcessCmdKey(ref msg, keyData);
         }
 
         #region アカウント追加

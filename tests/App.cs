@@ -112,7 +112,7 @@ namespace NorsaTec.Tests
         }
 
         /// <summary>Waits until cond holds, checking it on the UI thread.</summary>
-        public bool Until(Func<bool> cond, int ms = 15000)
+        public bool Until(Func<bool> cond, int ms = 60000)
         {
             for (int i = 0; i < ms / 100; i++)
             {

@@ -46,6 +46,12 @@ namespace NorsaTec.Tests
                 app.Call("getTline", 9);
                 Assert.Contains("エラー", app.Dialogs);
 
+                // A tab whose first read failed reloads without rows to compare.
+                SearchTab none = NewTab(app, 0, "@nosuchuser");
+                app.Call("getTline", 9);
+                Assert.True(app.Until(() => app.Get<ToolStripStatusLabel>("toolStripStatusLabel2").Text == "取得に失敗しました"));
+                app.Call("st_AutoReloadEvent", none);
+
                 SearchTab st = NewTab(app, 0, "@" + bob.screen_name);
                 string b = bob.screen_name + " ";
                 Assert.Equal(new[] { b + "post 2", b + "post 3" }, Search(app, st, 9, 2));
@@ -88,11 +94,22 @@ namespace NorsaTec.Tests
                 More(app, sc);
                 Assert.True(app.Until(() => sc.tabTimeLine != null && sc.tabTimeLine.Rows.Count == 1));
                 Assert.Equal(friends[0].screen_name, sc.tabTimeLine.Rows[0]["ScreenName"]);
+
+                // An auto reload starts again from page 1, so More reads page 2 again.
+                app.Call("st_AutoReloadEvent", sc);
+                Assert.True(app.Until(() => sc.tabTimeLine.Rows.Count == 2));
+                More(app, sc);
+                Assert.True(app.Until(() => sc.tabTimeLine != null && sc.tabTimeLine.Rows.Count == 1));
             }
         }
 
+        static SearchTab[] Tabs(App app)
+        {
+            return (SearchTab[])app.Form.Invoke(new Func<SearchTab[]>(() => app.Get<TabControl>("tabControl4").TabPages.OfType<SearchTab>().ToArray()));
+        }
+
         [Fact]
-        public void SavedTabComesBackAfterRestartAndSearchesAgain()
+        public void SavedTabsComeBackAfterRestart_AndCloseAllWithYesUnsavesThem()
         {
             Members alice = App.SignIn("alice");
             string word = "kw" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -101,15 +118,23 @@ namespace NorsaTec.Tests
             {
                 NewTab(app, 1, word);
                 app.Call("TabSaveToolStripMenuItem_Click", null, EventArgs.Empty);
+                NewTab(app, 0, alice.screen_name);
+                app.Call("TabSaveToolStripMenuItem_Click", null, EventArgs.Empty);
             }
             using (App app = new App(keepSettings: true))
             {
-                SearchTab st = (SearchTab)app.Form.Invoke(new Func<SearchTab>(() => app.Get<TabControl>("tabControl4").TabPages.OfType<SearchTab>().Single()));
-                Assert.Equal(1, st.comboBox2.SelectedIndex);
+                SearchTab st = Tabs(app).Single(t => t.comboBox2.SelectedIndex == 1);
+                Assert.Equal(2, Tabs(app).Length);
                 Assert.True(st.SavedTab);
                 Assert.True(app.Until(() => st.tabTimeLine != null && st.tabTimeLine.Rows.Count == 1));
                 Assert.Equal(word, st.tabTimeLine.Rows[0]["Status"]);
+
+                app.Answer = DialogResult.Yes;
+                app.Call("UnLoadTabToolStripMenuItem_Click", null, EventArgs.Empty);
+                Assert.Empty(Tabs(app));
             }
+            using (App app = new App(keepSettings: true))
+                Assert.Empty(Tabs(app));
         }
     }
 }

@@ -53,6 +53,12 @@ namespace NorsaTec.Tests
                 Assert.Empty(Rows(app, "timelineDt", "old connection"));
                 Assert.Contains("hi @me", System.IO.File.ReadAllText(System.IO.Directory.GetFiles(logs, "me_*.log").Single()));
 
+                // Home's pause holds back Home only.
+                app.Set("PauseHome", true);
+                app.Call("otw_StreamLine", key, StatusJson(11, "bob", "paused @me"));
+                Assert.Empty(Rows(app, "timelineDt", "paused @me"));
+                Assert.Single(Rows(app, "timelineMn", "paused @me"));
+
                 app.Call("otw_StreamLine", key, "{\"delete\":{\"status\":{\"id\":10,\"id_str\":\"10\",\"user_id\":7,\"user_id_str\":\"7\"}}}");
                 Assert.Empty(Rows(app, "timelineDt", "hi @me"));
                 Assert.Empty(Rows(app, "timelineMn", "hi @me"));

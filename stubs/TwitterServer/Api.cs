@@ -404,7 +404,7 @@ class Api(Server server)
 
     static string StatusJ(Post s) =>
         "{\"created_at\":" + J(D(s.Created)) + ",\"id\":" + s.Id + ",\"id_str\":\"" + s.Id + "\",\"text\":" + J(s.Text) + ",\"source\":" + J(Source)
-        + ",\"favorited\":false,\"in_reply_to_status_id_str\":" + J(s.ReplyId?.ToString()) + ",\"in_reply_to_screen_name\":" + J(s.To?.Name)
+        + ",\"favorited\":false,\"in_reply_to_status_id\":" + (s.ReplyId?.ToString() ?? "null") + ",\"in_reply_to_status_id_str\":" + J(s.ReplyId?.ToString()) + ",\"in_reply_to_screen_name\":" + J(s.To?.Name)
         + ",\"user\":{\"id\":" + s.User.Id + ",\"id_str\":\"" + s.User.Id + "\",\"name\":" + J(s.User.Name) + ",\"screen_name\":" + J(s.User.Name)
         + ",\"profile_image_url\":" + J(Img(s.User)) + "}" + (s.Rt == null ? "" : ",\"retweeted_status\":" + StatusJ(s.Rt)) + "}";
 
