@@ -282,7 +282,8 @@ namespace NorsaTec
                     sc.Credentials = new System.Net.NetworkCredential(settingData.smtpUser, settingData.smtpPass);
                 }
 
-                sc.EnableSsl = false;
+                // 認証情報は暗号化された接続でのみ送る
+                sc.EnableSsl = settingData.useSmtpAuth;
                 // 100000 ms is 100 seconds; the POP socket uses 10 seconds each way.
                 sc.Timeout = 100000;
 
@@ -391,15 +392,16 @@ namespace NorsaTec
 
                 try
                 {
-                    Stream st = wc.OpenRead(iconUrl);
-                    bmp = new Bitmap(st);
-
-                    st.Close();
+                    using (Stream st = wc.OpenRead(iconUrl))
+                    {
+                        bmp = new Bitmap(st);
+                    }
 
                     //サイズ調整
                     if (bmp.Height > iwidth)
                     {
                         Bitmap bmp2 = new Bitmap(bmp, new Size(iwidth, iwidth));
+                        bmp.Dispose();
                         bmp = bmp2;
                     }
 

@@ -17,24 +17,23 @@ namespace NorsaTec
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            // These checks use relative paths, which resolve against the working directory rather
-            // than the executable's folder.
-            if (!File.Exists("oAuthLib.dll"))
+            // The libraries are looked for beside the executable, wherever it is started from.
+            if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "oAuthLib.dll")))
             {
                 MessageBox.Show("oAuthLib.dllがありません。", "WNTwit Boot Error!");
                 return;
             }
-            if (!File.Exists("PhraxTLib.dll"))
+            if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PhraxTLib.dll")))
             {
                 MessageBox.Show("PhraxTLib.dllがありません。", "WNTwit Boot Error!");
                 return;
             }
-            if (!File.Exists("C1.Win.C1FlexGrid.2.dll"))
+            if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "C1.Win.C1FlexGrid.2.dll")))
             {
                 MessageBox.Show("C1.Win.C1FlexGrid.2.dllがありません。", "WNTwit Boot Error!");
                 return;
             }
-            if (!File.Exists("Newtonsoft.Json.dll"))
+            if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Newtonsoft.Json.dll")))
             {
                 MessageBox.Show("Newtonsoft.Json.dllがありません。", "WNTwit Boot Error!");
                 return;

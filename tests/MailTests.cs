@@ -49,6 +49,8 @@ namespace NorsaTec.Tests
                             data = true;
                             w.WriteLine("354 go on");
                         }
+                        else if (line.StartsWith("EHLO"))
+                            w.Write("250-ok\r\n250 AUTH LOGIN PLAIN\r\n");
                         else if (line.StartsWith("QUIT"))
                         {
                             w.WriteLine("221 bye");
@@ -63,7 +65,7 @@ namespace NorsaTec.Tests
             }
         }
 
-        static App MailApp(int port)
+        static App MailApp(int port, Action<Setting> setup = null)
         {
             return new App(s =>
             {
@@ -73,6 +75,8 @@ namespace NorsaTec.Tests
                 s.mailSendTo = "to@example.com";
                 s.fromAddr = "from@example.com";
                 s.mailMessageTitle = "new tweets";
+                if (setup != null)
+                    setup(s);
             });
         }
 
@@ -104,6 +108,18 @@ namespace NorsaTec.Tests
                 Assert.True(app.Until(() => !app.Get<CheckBox>("useTLMail").Checked, 30000));
                 Assert.False(app.Setting.useMailSendTimeLine);
                 Assert.Equal("メール送信失敗。送信を解除しました", app.Get<ToolStripStatusLabel>("toolStripStatusLabel1").Text);
+            }
+        }
+
+        [Fact]
+        public void SmtpAuthIsNotSentWithoutTls()
+        {
+            Smtp smtp = new Smtp();
+            using (App app = MailApp(smtp.Port, s => { s.useSmtpAuth = true; s.smtpUser = "me"; s.smtpPass = "secret"; }))
+            {
+                app.Call("otw_StreamLine", app.Get<Guid>("connectToken"), TimelineTests.StatusJson(22, "bob", "no clear password"));
+                Assert.True(app.Until(() => !app.Get<CheckBox>("useTLMail").Checked, 30000));
+                Assert.DoesNotContain("AUTH", smtp.Log.ToString());
             }
         }
     }
