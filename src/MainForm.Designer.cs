@@ -60,7 +60,7 @@ namespace NorsaTec
             this.FooterText = new System.Windows.Forms.TextBox();
             this.label19 = new System.Windows.Forms.Label();
             this.nameVisibleList = new System.Windows.Forms.ComboBox();
-            this.inTasnkTray = new System.Windows.Forms.CheckBox();
+            this.inTaskTray = new System.Windows.Forms.CheckBox();
             this.MoreReadCheck = new System.Windows.Forms.CheckBox();
             this.showClientCheck = new System.Windows.Forms.CheckBox();
             this.ShowUserReTweet = new System.Windows.Forms.CheckBox();
@@ -174,7 +174,7 @@ namespace NorsaTec
             this.tabControl4.Controls.Add(this.tabPage4);
             this.tabControl4.ContextMenuStrip = this.contextMenuStrip2;
             this.tabControl4.Dock = System.Windows.Forms.DockStyle.Fill;
-            this.tabControl4.SelectedIndexChanged += new System.EventHandler(this.tabControl1_SelectedIndexChanged);
+            this.tabControl4.SelectedIndexChanged += new System.EventHandler(this.tabControl4_SelectedIndexChanged);
             this.tabControl4.MouseDown += new System.Windows.Forms.MouseEventHandler(this.tabControl4_MouseDown);
             // 
             // tabPage1
@@ -231,7 +231,7 @@ namespace NorsaTec
             this.label3, this.numericUpDown3, this.label21, this.logMaxLineN, this.label22, this.scMaxLineN,
             this.checkBox3, this.checkBox1, this.checkBox2, this.label4, this.textBox4,
             this.label18, this.FooterText, this.label19, this.nameVisibleList, this.label20, this.NgWordText,
-            this.checkBox4, this.inTasnkTray, this.chkLogWrite, this.MoreReadCheck, this.showClientCheck,
+            this.checkBox4, this.inTaskTray, this.chkLogWrite, this.MoreReadCheck, this.showClientCheck,
             this.ShowUserReTweet, this.InReplyToRT, this.jpSearchCheck, this.MensColorChg, this.ViewSelection,
             this.deleteEnable, this.rtViewSource, this.chgTcoModeChk, this.chgShortUrl,
             this.fontChangeCheck, this.fontTargetCheck, this.fontSetButton, this.button6, this.button5});
@@ -263,7 +263,7 @@ namespace NorsaTec
             this.nameVisibleList.Items.AddRange(new object[] { "スクリーン名", "名前", "名前(スクリーン名)" });
             this.label20.Text = "NGワード(,区切り)";
             this.checkBox4.Text = "新着でウィンドウ表示";
-            this.inTasnkTray.Text = "最小化でトレイへ";
+            this.inTaskTray.Text = "最小化でトレイへ";
             this.chkLogWrite.Text = "ログを書き込む";
             this.MoreReadCheck.Text = "さかのぼりで消去しない";
             this.showClientCheck.Text = "クライアント名を表示";
@@ -345,12 +345,12 @@ namespace NorsaTec
             this.KeyPreview = true;
             this.Text = "NorsaTec";
             this.Load += new System.EventHandler(this.MainForm_Load);
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
-            this.Resize += new System.EventHandler(this.Form1_Resize);
-            this.ClientSizeChanged += new System.EventHandler(this.Form1_ClientSizeChanged);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MainForm_FormClosing);
+            this.Resize += new System.EventHandler(this.MainForm_Resize);
+            this.ClientSizeChanged += new System.EventHandler(this.MainForm_ClientSizeChanged);
             // Monoでは最小化でClientSizeChangedが来ないため、Resizeでも確認する
-            this.Resize += new System.EventHandler(this.Form1_ClientSizeChanged);
-            this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.Form1_KeyDown);
+            this.Resize += new System.EventHandler(this.MainForm_ClientSizeChanged);
+            this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.MainForm_KeyDown);
             this.ResumeLayout(false);
             this.PerformLayout();
         }

@@ -31,7 +31,7 @@ namespace NorsaTec
         private string getWebTwitter(oAuthTwitter.Method meth, string url, string param)
         {
             otw.ConsumerKey = consKey;
-            otw.ConsumerSecret = consSelect;
+            otw.ConsumerSecret = consSecret;
             otw.Token = curToken;
             otw.TokenSecret = curTokenSec;
             bool iFlg = false;
@@ -354,9 +354,9 @@ namespace NorsaTec
             menuFlg = false;
         }
 
-        private void Form1_ClientSizeChanged(object sender, EventArgs e)
+        private void MainForm_ClientSizeChanged(object sender, EventArgs e)
         {
-            if (this.WindowState == FormWindowState.Minimized && inTasnkTray.Checked)
+            if (this.WindowState == FormWindowState.Minimized && inTaskTray.Checked)
             {
                 this.Hide();
                 notifyIcon1.Icon = defIcon;
@@ -527,7 +527,7 @@ namespace NorsaTec
             try
             {
                 otw.ConsumerKey = consKey;
-                otw.ConsumerSecret = consSelect;
+                otw.ConsumerSecret = consSecret;
                 otw.Token = curToken;
                 otw.TokenSecret = curTokenSec;
                 string xmldat = otw.oAuthWebRequest(oAuthTwitter.Method.GET, url, string.Empty);
@@ -547,7 +547,7 @@ namespace NorsaTec
             }
         }
 
-        private void Form1_KeyDown(object sender, KeyEventArgs e)
+        private void MainForm_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Alt && e.KeyCode == Keys.Enter)
             {
@@ -855,7 +855,7 @@ namespace NorsaTec
             }
         }
 
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (!settingData.useMutex || mutex.WaitOne(0, false))
             {
@@ -865,7 +865,7 @@ namespace NorsaTec
                 }
 
                 breakFlg = true;
-                tabControl1_SelectedIndexChanged(sender, e);
+                tabControl4_SelectedIndexChanged(sender, e);
                 if (menuFlg)
                 {
                     contextMenuStrip1.Dispose();

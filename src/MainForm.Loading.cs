@@ -28,7 +28,7 @@ namespace NorsaTec
     public partial class MainForm : Form
     {
         private string consKey;
-        private string consSelect;
+        private string consSecret;
 
         #region 現在のアカウント
         private string curName = string.Empty;
@@ -105,7 +105,7 @@ namespace NorsaTec
             InitializeComponent();
 
             consKey = defConsKey;
-            consSelect = defConsSelect;
+            consSecret = defConsSecret;
 
             clearDt = new DataTable("TimeLine");
             clearDt.Columns.Add("IC", typeof(Image));
@@ -166,11 +166,11 @@ namespace NorsaTec
                 {
                     settingData = (Setting)new XmlSerializer(typeof(Setting)).Deserialize(sr);
                 }
-                settingData.smtpPass = DecryptString(settingData.smtpPass, consSelect);
+                settingData.smtpPass = DecryptString(settingData.smtpPass, consSecret);
                 foreach (Members m in settingData.memberCollection)
                 {
-                    m.token = DecryptString(m.token, consSelect);
-                    m.tokensecret = DecryptString(m.tokensecret, consSelect);
+                    m.token = DecryptString(m.token, consSecret);
+                    m.tokensecret = DecryptString(m.tokensecret, consSecret);
                 }
             }
             catch
@@ -188,12 +188,12 @@ namespace NorsaTec
             Members[] members = settingData.memberCollection;
             try
             {
-                settingData.smtpPass = EncryptString(pass, consSelect);
+                settingData.smtpPass = EncryptString(pass, consSecret);
                 settingData.memberCollection = Array.ConvertAll(members, m => new Members
                 {
                     screen_name = m.screen_name,
-                    token = EncryptString(m.token, consSelect),
-                    tokensecret = EncryptString(m.tokensecret, consSelect)
+                    token = EncryptString(m.token, consSecret),
+                    tokensecret = EncryptString(m.tokensecret, consSecret)
                 });
                 using (StreamWriter sw = new StreamWriter(settingPath))
                 {
@@ -274,7 +274,7 @@ namespace NorsaTec
             InReplyToRT.Checked = settingData.InReplyToRT;
             jpSearchCheck.Checked = settingData.jpSearchFlg;
             MensColorChg.Checked = settingData.MensColorChange;
-            inTasnkTray.Checked = settingData.InTaskTray;
+            inTaskTray.Checked = settingData.InTaskTray;
             fontChangeCheck.Checked = settingData.FontChange;
             fontTargetCheck.Checked = settingData.fontFormTarget;
             chgTcoModeChk.Checked = settingData.chgTcoMode;
@@ -292,7 +292,7 @@ namespace NorsaTec
             dataGridView1.DataSource = timelineDt;
             dataGridView2.DataSource = timelineMn;
             c1FlexGrid1.DataSource = timelineScCpy;
-            Form1_Resize(this, EventArgs.Empty);
+            MainForm_Resize(this, EventArgs.Empty);
 
             UserList.AddRange(settingData.memberCollection);
             comboBox1.DataSource = UserList;
@@ -319,7 +319,7 @@ namespace NorsaTec
 
             // 設定を画面に反映し、選択中のアカウントで接続する
             CurrentSetting = true;
-            tabControl1_SelectedIndexChanged(this, EventArgs.Empty);
+            tabControl4_SelectedIndexChanged(this, EventArgs.Empty);
 
             if (restored.Count > 0)
             {
@@ -836,13 +836,13 @@ namespace NorsaTec
         }
 
         /// <summary>
-        /// MonoではAlt+矢印がKeyPreviewより先にフォーカス移動に使われるため、ここでForm1_KeyDownに渡す
+        /// MonoではAlt+矢印がKeyPreviewより先にフォーカス移動に使われるため、ここでMainForm_KeyDownに渡す
         /// </summary>
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
             if (keyData == (Keys.Alt | Keys.Down))
             {
-                Form1_KeyDown(this, new KeyEventArgs(keyData));
+                MainForm_KeyDown(this, new KeyEventArgs(keyData));
                 return true;
             }
             return base.ProcessCmdKey(ref msg, keyData);
@@ -855,7 +855,7 @@ namespace NorsaTec
             try
             {
                 authOtw.ConsumerKey = consKey;
-                authOtw.ConsumerSecret = consSelect;
+                authOtw.ConsumerSecret = consSecret;
                 url = authOtw.AuthorizationLinkGet();
             }
             catch

@@ -215,9 +215,9 @@ namespace NorsaTec
         /// ここでメールの送信に失敗したらチェックを外して再チェックさせる必要があるので、
         /// 送信できたかのステータスメッセージで便宜ることに。
         /// </summary>
-        /// <param name="mesageBody">送信メッセージ</param>
+        /// <param name="messageBody">送信メッセージ</param>
         /// <returns>true.送信成功 false.送信失敗</returns>
-        private bool MailSendSub(string mesageBody)
+        private bool MailSendSub(string messageBody)
         {
             try
             {
@@ -270,7 +270,7 @@ namespace NorsaTec
                     Thread.Sleep(500);
                 }
 
-                System.Net.Mail.MailMessage mail = new System.Net.Mail.MailMessage(settingData.fromAddr, settingData.mailSendTo, settingData.mailMessageTitle, mesageBody);
+                System.Net.Mail.MailMessage mail = new System.Net.Mail.MailMessage(settingData.fromAddr, settingData.mailSendTo, settingData.mailMessageTitle, messageBody);
 
                 //SMTPサーバーは設定値を利用。認証SMTPは設定による。
                 System.Net.Mail.SmtpClient sc = new System.Net.Mail.SmtpClient();
@@ -493,10 +493,10 @@ namespace NorsaTec
         }
 
         //@を取得メッセージの中に発見したら色変える
-        private void mensColChange(C1FlexGrid dataGridView1)
+        private void mensColChange(C1FlexGrid dgv)
         {
             string str;
-            foreach (Row row in dataGridView1.Rows)
+            foreach (Row row in dgv.Rows)
             {
                 // Row 0 is the header row.
                 if (row.Index > 0)
@@ -505,9 +505,9 @@ namespace NorsaTec
                     // A plain substring test on "@" plus curName, case-sensitive, so a longer name
                     // starting with the same letters also matches.
                     if (str.IndexOf("@" + curName) >= 0)
-                        ((RowCol)row).Style = dataGridView1.Styles["MensStye"];
+                        row.Style = dgv.Styles["MensStye"];
                     else
-                        ((RowCol)row).Style = null;
+                        row.Style = null;
                 }
             }
         }
@@ -582,7 +582,7 @@ namespace NorsaTec
 
             //OAuth認証情報を設定
             otw.ConsumerKey = consKey;
-            otw.ConsumerSecret = consSelect;
+            otw.ConsumerSecret = consSecret;
             otw.Token = curToken;
             otw.TokenSecret = curTokenSec;
 
@@ -616,7 +616,7 @@ namespace NorsaTec
             return true;
         }
 
-        private void Form1_Resize(object sender, EventArgs e)
+        private void MainForm_Resize(object sender, EventArgs e)
         {
             bandWidth(dataGridView1);
             bandWidth(dataGridView2);
@@ -754,7 +754,7 @@ namespace NorsaTec
 
                 //OAuth認証情報を設定
                 otw.ConsumerKey = consKey;
-                otw.ConsumerSecret = consSelect;
+                otw.ConsumerSecret = consSecret;
                 otw.Token = curToken;
                 otw.TokenSecret = curTokenSec;
 
@@ -833,7 +833,7 @@ namespace NorsaTec
             replyId = tmpId;
         }
 
-        private void tabControl1_SelectedIndexChanged(object sender, EventArgs e)
+        private void tabControl4_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (tabControl4.SelectedIndex == 1)
                 tabColorDraw = false;
@@ -897,7 +897,7 @@ namespace NorsaTec
                     getTline(1);
 
                     otw.ConsumerKey = consKey;
-                    otw.ConsumerSecret = consSelect;
+                    otw.ConsumerSecret = consSecret;
                     otw.Token = curToken;
                     otw.TokenSecret = curTokenSec;
 
@@ -1001,7 +1001,7 @@ namespace NorsaTec
             settingData.InReplyToRT = InReplyToRT.Checked;
             settingData.jpSearchFlg = jpSearchCheck.Checked;
             settingData.MensColorChange = MensColorChg.Checked;
-            settingData.InTaskTray = inTasnkTray.Checked;
+            settingData.InTaskTray = inTaskTray.Checked;
             settingData.FontChange = fontChangeCheck.Checked;
             settingData.fontFormTarget = fontTargetCheck.Checked;
             settingData.chgTcoMode = chgTcoModeChk.Checked;

@@ -16,7 +16,7 @@ namespace NorsaTec
     public partial class MainForm : Form
     {
         private const string defConsKey = "YOUR_CONSUMER_KEY";
-        private const string defConsSelect = "YOUR_CONSUMER_SECRET";
+        private const string defConsSecret = "YOUR_CONSUMER_SECRET";
         /// <summary>
         /// A Font built from a family that is not installed falls back to another family instead of
         /// throwing, so a typo here shows only as a different look.
@@ -175,7 +175,7 @@ namespace NorsaTec
         private System.Windows.Forms.Label label18;
         private System.Windows.Forms.ComboBox nameVisibleList;
         private System.Windows.Forms.Label label19;
-        private System.Windows.Forms.CheckBox inTasnkTray;
+        private System.Windows.Forms.CheckBox inTaskTray;
         private System.Windows.Forms.ContextMenuStrip contextMenuStrip1;
         private System.Windows.Forms.ToolStripMenuItem ViewToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem EndToolStripMenuItem;
