@@ -93,25 +93,25 @@ namespace NorsaTec
                     st.lastSearchPage++;
                     switch (st.lastSearchType)
                     {
-                        case 1:
-                        case 5:
+                        case (int)PostType.UserTimeLine:
+                        case (int)PostType.RecieveDM:
                         case 6:
                         case 8:
                         case 9:
-                        case 11:
+                        case (int)PostType.List:
                         case 12:
                             if (obj != null)
                             {
                                 st.moreReadFunc1 = "max_id=" + obj.ToString();
                             }
                             break;
-                        case 3:
-                        case 10:
+                        case (int)PostType.Search:
+                        case (int)PostType.UserSearch:
                             // 検索用にはページ数を。
                             st.moreReadFunc1 = "page=" + st.lastSearchPage.ToString();
                             break;
-                        case 4:
-                        case 7:
+                        case (int)PostType.Following:
+                        case (int)PostType.Followers:
                             // コレクション（フォロー一覧）はカーソルを使用する
                             st.moreReadFunc1 = "cursor=" + st.moreCursor;
                             break;
@@ -248,7 +248,7 @@ namespace NorsaTec
                     tmpStrip.Tag = 1;
                     if (type.Equals(0) || type.Equals(2))
                     {
-                        tmpFollow = true; ;
+                        tmpFollow = true;
                         followItem.Text = "フォロー解除する";
                         if (type.Equals(2))
                         {
@@ -667,7 +667,6 @@ namespace NorsaTec
             string txt = textBox1.Text;
 
             Dictionary<int, string> dicList = new Dictionary<int, string>();
-            dicList = new Dictionary<int, string>();
             setDicList(txt, "http://", dicList);
             setDicList(txt, "https://", dicList);
 
@@ -919,7 +918,7 @@ namespace NorsaTec
 
 		private void st_AutoReloadEvent(SearchTab st)
         {
-            if ((st.lastSearchType == 1 || st.lastSearchType == 11) && st.tabTimeLine != null)
+            if ((st.lastSearchType == (int)PostType.UserTimeLine || st.lastSearchType == (int)PostType.List) && st.tabTimeLine != null)
             {
                 object obj = st.tabTimeLine.Compute("Max(Id)", string.Empty);
                 if (!obj.Equals(DBNull.Value))

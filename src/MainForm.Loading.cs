@@ -455,7 +455,7 @@ namespace NorsaTec
             {
                 kind = st.lastSearchType;
                 moreType = st.moreReadType;
-                if (type == 10 || (type == 11 && (kind == 1 || kind == 11)))
+                if (type == 10 || (type == 11 && (kind == (int)PostType.UserTimeLine || kind == (int)PostType.List)))
                     more = st.moreReadFunc1;
             }
 

@@ -588,7 +588,6 @@ namespace NorsaTec
 
             // One first try plus up to three retries, 100 ms apart. After the fourth failure the
             // method returns false and keeps the reply target for the next attempt.
-            int retryCnt = 3;
             bool flg = false;
             int retryLoop = 0;
             while (!flg)
