@@ -254,13 +254,13 @@ namespace NorsaTec
                         {
                             followItem.Text += "*";
                         }
-                        followItem.Click += new EventHandler(newItem_Click);
+                        followItem.Click += new EventHandler(followItem_Click);
                     }
                     else
                     {
                         tmpFollow = false;
                         followItem.Text = "フォローする";
-                        followItem.Click += new EventHandler(newItem_Click);
+                        followItem.Click += new EventHandler(followItem_Click);
                         if (type.Equals(3))
                         {
                             followItem.Text += "*";
@@ -270,7 +270,7 @@ namespace NorsaTec
             }
         }
 
-        private void newItem_Click(object sender, EventArgs e)
+        private void followItem_Click(object sender, EventArgs e)
         {
             DialogResult dret = MessageBox.Show(this, 
                 "フォロー" + (tmpFollow ? "解除" : string.Empty) + "してもよろしいですか？", "確認", 
@@ -312,7 +312,7 @@ namespace NorsaTec
             }
         }
 
-        private void utl2_Click(object sender, EventArgs e)
+        private void userPage_Click(object sender, EventArgs e)
         {
             string param = string.Format("http://twitter.com/{0}", tmpName.Replace("@", string.Empty));
             if (settingData.openBrowser.Trim().Length == 0)
@@ -325,7 +325,7 @@ namespace NorsaTec
             }
         }
 
-        private void mi5_Click(object sender, EventArgs e)
+        private void mark_Click(object sender, EventArgs e)
         {
             if (tmpLine.Rows[tmpLineNo].Style == null)
             {

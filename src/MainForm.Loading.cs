@@ -759,8 +759,8 @@ namespace NorsaTec
             tmpStrip.Items.Add(true.Equals(grid.Rows[row]["favorited"]) ? "お気に入り解除" : "お気に入り", null, new EventHandler(fab_Click));
             tmpStrip.Items.Add("削除", null, new EventHandler(del_Click));
             tmpStrip.Items.Add("ユーザーTL", null, new EventHandler(utl_Click));
-            tmpStrip.Items.Add("ブラウザで開く", null, new EventHandler(utl2_Click));
-            tmpStrip.Items.Add("マーク", null, new EventHandler(mi5_Click));
+            tmpStrip.Items.Add("ブラウザで開く", null, new EventHandler(userPage_Click));
+            tmpStrip.Items.Add("マーク", null, new EventHandler(mark_Click));
             tmpStrip.Items.Add("さかのぼる", null, new EventHandler(mimore_Click));
             tmpStrip.Items.Add("ブロック", null, delegate { postFromId(4, tmpName); });
             tmpStrip.Items.Add("ブロック解除", null, delegate { postFromId(5, tmpName); });

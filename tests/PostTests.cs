@@ -66,7 +66,7 @@ namespace NorsaTec.Tests
                 Assert.Contains("<blocking>false</blocking>", App.Api(alice, rel));
                 App.Api(alice, "friendships/create.xml", "screen_name=" + bob.screen_name);
 
-                app.Call("newItem_Click", null, EventArgs.Empty);
+                app.Call("followItem_Click", null, EventArgs.Empty);
                 Assert.Contains("<followed_by>false</followed_by>", App.Api(alice, rel));
                 RightClickFirstRow(app);
                 Assert.True(app.Until(() => app.Get<ToolStripMenuItem>("followItem").Text == "フォローする"));
