@@ -6,7 +6,7 @@ namespace NorsaTec
 {
     public delegate void simpleDelegate();
     public delegate void updateDataDelegate(int type);
-    public delegate void updateDataDelegateOrigin(int type, int retry);
+    public delegate void updateDataDelegateOrigin(int type, int option);
     public delegate bool postTwitterDelegate(string status, string token, string tokenSecret);
 
     /// <summary>
